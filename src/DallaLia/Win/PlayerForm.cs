@@ -11,7 +11,8 @@ namespace DallaLia.Win;
 
 internal sealed class PlayerForm : Form
 {
-    private const string CloudUrl = "https://manage.player-cloud.example";
+    private static readonly string CloudUrl =
+        Environment.GetEnvironmentVariable("PLAYER_CLOUD_URL") ?? "https://manage.player-cloud.example";
 
     // Block the page's default context menu and report right-click, Esc,
     // Ctrl+Shift+Q (exit) and F5 (reload) to the host window.
