@@ -192,6 +192,9 @@ internal sealed class PlayerForm : Form
         };
         Controls.Add(label);
         label.BringToFront();
+        // With no page there is no input bridge, so the window itself takes the quit keys it offers.
+        KeyPreview = true;
+        KeyDown += (_, e) => { if (e.Control && e.Shift && e.KeyCode == Keys.Q) Close(); };
     }
 
     private static string ProfileDir()
