@@ -18,23 +18,17 @@ public enum CoreWebView2ProcessFailedKind { BrowserProcessExited, RenderProcessE
 
 public class CoreWebView2EnvironmentOptions
 {
-    public CoreWebView2EnvironmentOptions(string additionalBrowserArguments = null) =>
-        AdditionalBrowserArguments = additionalBrowserArguments;
-
-    public string AdditionalBrowserArguments { get; }
+    // The stand-in's browser takes no command-line flags.
+    public CoreWebView2EnvironmentOptions(string additionalBrowserArguments = null) { }
 }
 
 public class CoreWebView2Environment
 {
-    private CoreWebView2Environment(CoreWebView2EnvironmentOptions options) => Options = options;
-
-    public CoreWebView2EnvironmentOptions Options { get; }
-
     public static Task<CoreWebView2Environment> CreateAsync(
         string userDataFolder = null, CoreWebView2EnvironmentOptions options = null)
     {
         Directory.CreateDirectory(userDataFolder);
-        return Task.FromResult(new CoreWebView2Environment(options));
+        return Task.FromResult(new CoreWebView2Environment());
     }
 }
 
