@@ -81,11 +81,9 @@ public sealed class PlayerTests : IDisposable
     [Fact]
     public void Load_RequestsThePlayerPageAndShowsIt()
     {
-        var form = Start();
-        Until(() => Requests.Count == 1);
+        UntilShown(Start());
         var id = File.ReadAllText(Path.Combine(_data, "Ixriza", "Player", "device_hash.txt"));
         Assert.Matches($"^/player\\?hash={id}&cb=[0-9]+$", Requests.Single());
-        Until(() => OnUi(() => form.Controls.OfType<WebView2>().Single().Text) == "Cloud page");
     }
 
     [Fact]
@@ -103,7 +101,7 @@ public sealed class PlayerTests : IDisposable
     public void Exit_SecondRequestInsideTheWindowCloses()
     {
         var form = Start();
-        Until(() => Requests.Count == 1);
+        UntilShown(form);
         Xdotool("mousemove 100 100 click 3");
         Until(() => OnUi(() => Application.OpenForms.OfType<ToastForm>().Any(t => t.Visible)));
         Thread.Sleep(3000);
@@ -117,8 +115,7 @@ public sealed class PlayerTests : IDisposable
     [Fact]
     public void Reload_F5RequestsThePageAgain()
     {
-        Start();
-        Until(() => Requests.Count == 1);
+        UntilShown(Start());
         Xdotool("mousemove 100 100 key F5");
         Until(() => Requests.Count == 2);
     }
@@ -147,6 +144,10 @@ public sealed class PlayerTests : IDisposable
         if (_form != null) OnUi(_form.Close);
         return _form = OnUi(() => { var form = new PlayerForm(); form.Show(); return form; });
     }
+
+    // The page's listeners exist once its document is loaded, not when the cloud gets the request.
+    private static void UntilShown(PlayerForm form) =>
+        Until(() => OnUi(() => form.Controls.OfType<WebView2>().Single().Text) == "Cloud page");
 
     private static string Hash()
     {
